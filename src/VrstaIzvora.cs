@@ -1,0 +1,3 @@
+namespace EsBackup;
+
+public enum VrstaIzvora { SqlServer, SQLite, MySQL, FolderiIFajlovi }
