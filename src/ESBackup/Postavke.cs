@@ -57,6 +57,7 @@ public sealed class Postavke
         lock (Brava)
         {
             Directory.CreateDirectory(Folder);
+            foreach (var z in Zadaci) z.RetencijaPoDanima ??= true; // snimljeni zadaci ove verzije se ne migriraju ponovo
             // tmp pa zamijeni — nikad napola snimljen fajl
             var tmp = Putanja + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json), new System.Text.UTF8Encoding(false));

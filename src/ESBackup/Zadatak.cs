@@ -270,7 +270,7 @@ public sealed class Zadatak
 
     /// <summary>Redovi iz polja sa više redova ili vrijednosti odvojene sa ;.</summary>
     public static IEnumerable<string> Redovi(string? s) =>
-        (s ?? "").Split(['\r', '\n', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        (s ?? "").Split(['\r', '\n', ';'], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim())
         .Where(x => x.Length > 0);
 
     public override string ToString()

@@ -46,12 +46,8 @@ sealed class GlavnaForma : Form
             HelpVisible = true,
             Font = new Font("Segoe UI", 9.5f),
             CategoryForeColor = Brend.Navy,
-            CategorySplitterColor = Brend.Rub,
             LineColor = Color.FromArgb(226, 232, 240),
-            ViewBorderColor = Brend.Rub,
-            HelpBorderColor = Brend.Rub,
-            HelpBackColor = Color.FromArgb(248, 250, 252),
-            SelectedItemWithFocusBackColor = Brend.Plava
+            HelpBackColor = Color.FromArgb(248, 250, 252)
         };
 
         _log = new TextBox
@@ -492,7 +488,7 @@ sealed class GlavnaForma : Form
                 ForeColor = opis == "" ? Brend.TekstSivi : Brend.Tekst
             });
 
-        var filter = new TextBox { Dock = DockStyle.Top, PlaceholderText = "Traži bazu ili firmu…", Margin = new Padding(8) };
+        var filter = new TextBox { Dock = DockStyle.Top, Margin = new Padding(8) };
         filter.TextChanged += (_, _) =>
         {
             string t = filter.Text.Trim();

@@ -182,7 +182,7 @@ internal static class Brend
     }
 
     /// <summary>Mali "O programu" dijalog u OBROTIA brendu (verzija, autor, kontakt).</summary>
-    public static void OProgramu(IWin32Window? owner)
+    public static void OProgramu(IWin32Window? owner = null)
     {
         using var f = new Form
         {
