@@ -157,11 +157,14 @@ public sealed class BackupMotor(Action<string>? napredak = null)
 
         void kopiraj(string izvor, string cilj)
         {
-            if (File.Exists(izvor))
+            if (!Directory.Exists(izvor))
             {
                 try
                 {
-                    File.Copy(izvor, cilj);
+                    // sadržaj, ne link: otvara se izvor pa tek onda pravi kopija
+                    using var iz = File.OpenRead(izvor);
+                    using var u = File.Create(cilj);
+                    iz.CopyTo(u);
                 }
                 catch (Exception ex)
                 {
