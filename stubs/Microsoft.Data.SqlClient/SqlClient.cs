@@ -2,7 +2,8 @@
 // The real package needs Microsoft.Data.SqlClient.SNI on net48, which the registry does not serve,
 // and its native SNI would not load under Mono; no SQL Server can be had here either.
 // An instance is a folder <SQLSERVER_STANDIN_DIR or %TEMP%\sqlserver-standin>\<instance>; each database
-// is a SQLite file <database>.mdf in it. Statements run on SQLite with the databases they name attached.
+// is a SQLite file <database>.mdf in it. Statements run on SQLite with the databases they name attached,
+// ISNULL( read as SQLite's IFNULL(.
 // Only the members that esBackup calls are here.
 using System.Data;
 using System.Data.Common;
@@ -86,7 +87,6 @@ public sealed class SqlConnection(string connectionString) : IDisposable, IAsync
             _ => null,
         });
         _sqlite.CreateFunction("IS_SRVROLEMEMBER", (string uloga) => uloga == "sysadmin" && Sysadmin ? 1 : 0);
-        _sqlite.CreateFunction("ISNULL", (object? a, object? b) => a is null or DBNull ? b : a);
         using var c = _sqlite.CreateCommand();
         c.CommandText = "ATTACH ':memory:' AS sys; CREATE TABLE sys.databases(name TEXT, database_id INTEGER, state_desc TEXT);";
         c.ExecuteNonQuery();
@@ -183,7 +183,7 @@ public sealed class SqlCommand(string commandText, SqlConnection connection) : I
                 return m.Groups[1].Value + ".";
             });
             c.Parameters.Clear();
-            c.CommandText = sql;
+            c.CommandText = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase); // ISNULL je u SQLite-u operator
             using var r = c.ExecuteReader();
             var redovi = new List<object?[]>();
             while (r.Read())

@@ -74,4 +74,18 @@ public abstract class Pomoc
         k.CommandText = naredbe;
         k.ExecuteNonQuery();
     }
+
+    /// <summary>Stand-in SQL Server instanca: eSERP Settings (dbo.Firme), dvije firme, arhiva i jedna ostala baza.</summary>
+    protected static string Instanca()
+    {
+        var ime = "INST" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var folder = Path.Combine(Korijen, "sqlserver", ime);
+        Sql(Path.Combine(folder, "Settings.mdf"), """
+            CREATE TABLE Firme(Baza TEXT, BazaPrefix TEXT, BazaGodina INT, Firma1 TEXT, Opis TEXT);
+            INSERT INTO Firme VALUES ('FirmaA2026 ', 'FA', 2026, 'Firma A', ''), ('FirmaB2025', NULL, 2025, '', 'Firma B'), ('Nema2024', 'NM', 2024, 'Nema', '');
+            """);
+        foreach (var b in new[] { "FirmaA2026", "FirmaB2025", "FA_Arhiva", "Ostala" })
+            Sql(Path.Combine(folder, b + ".mdf"), $"CREATE TABLE Podaci(Ime TEXT); INSERT INTO Podaci VALUES ('{b}');");
+        return ime;
+    }
 }
