@@ -47,7 +47,7 @@ sealed class GlavnaForma : Form
             Font = new Font("Segoe UI", 9.5f),
             CategoryForeColor = Brend.Navy,
             LineColor = Color.FromArgb(226, 232, 240),
-            HelpBackColor = Color.FromArgb(248, 250, 252)
+            HelpBackColor = Color.FromArgb(248, 250, 252),
         };
 
         _log = new TextBox
