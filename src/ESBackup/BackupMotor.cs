@@ -73,7 +73,6 @@ public sealed class BackupMotor(Action<string>? napredak = null)
                     greske.Add($"odredište {o}: {ex.Message}");
                 }
             }
-            File.Delete(zip);
             var poruka = $"Sačuvano {ime} ({Velicina(velicina)}) na {uspjelo} od {odredista.Count} odredišta.";
             return Kraj(z, greske.Count == 0 && uspjelo > 0, greske.Count == 0 ? poruka : poruka + " Greške: " + string.Join("; ", greske));
         }
@@ -85,6 +84,7 @@ public sealed class BackupMotor(Action<string>? napredak = null)
         {
             try
             {
+                File.Delete(rad + ".zip");
                 Directory.Delete(rad, true);
             }
             catch
