@@ -23,6 +23,10 @@ public sealed class BackupMotor(Action<string>? napredak = null)
         {
             return Kraj(z, false, "Nije upisano nijedno odredište (polje „Odredišta“).");
         }
+        if (z.ZipLozinkaZ.Length > 0 && z.ZipLozinka.Length == 0)
+        {
+            return Kraj(z, false, "Lozinka ZIP-a se ne može otključati na ovom nalogu — upišite je ponovo (polje „Lozinka ZIP-a“).");
+        }
         var rad = Path.Combine(Path.GetTempPath(), "esBackup_" + Guid.NewGuid().ToString("N"));
         var greske = new List<string>();
         try
@@ -143,6 +147,13 @@ public sealed class BackupMotor(Action<string>? napredak = null)
         }
     }
 
+    /// <summary>Mjesto izvora u radnom folderu: njegovo ime, a cijela putanja kao ime ako je to prazno ili već zauzeto.</summary>
+    private static string Cilj(string rad, string izvor)
+    {
+        var cilj = Path.Combine(rad, Path.GetFileName(izvor.TrimEnd('\\', '/')));
+        return cilj != rad && !File.Exists(cilj) && !Directory.Exists(cilj) ? cilj : Path.Combine(rad, Sigurno(izvor));
+    }
+
     private static string? Folderi(Zadatak z, string rad, List<string> greske)
     {
         var putanje = Zadatak.Redovi(z.Putanje).ToList();
@@ -188,7 +199,7 @@ public sealed class BackupMotor(Action<string>? napredak = null)
             }
             try
             {
-                kopiraj(p, Path.Combine(rad, Path.GetFileName(p.TrimEnd('\\', '/')) is { Length: > 0 } ime ? ime : Sigurno(p)));
+                kopiraj(p, Cilj(rad, p));
             }
             catch (Exception ex)
             {
@@ -216,7 +227,7 @@ public sealed class BackupMotor(Action<string>? napredak = null)
             {
                 // online backup: siguran i dok program koji koristi bazu radi
                 using var izvor = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = f, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
-                using var cilj = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(rad, Path.GetFileName(f)), Pooling = false }.ToString());
+                using var cilj = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Cilj(rad, f), Pooling = false }.ToString());
                 izvor.Open();
                 izvor.BackupDatabase(cilj);
             }

@@ -11,6 +11,7 @@ internal static class Program
             var p = Postavke.Ucitaj();
             var filter = args.Length > 1 ? string.Join(" ", args.Skip(1)) : "sve";
             var sve = true;
+            var ijedan = false;
             foreach (var z in p.Zadaci.Where(z => filter == "sve" ? z.Aktivan : z.Naziv.Equals(filter, StringComparison.OrdinalIgnoreCase)))
             {
                 var r = new BackupMotor(null).PokreniAsync(z).GetAwaiter().GetResult();
@@ -18,7 +19,9 @@ internal static class Program
                 z.ZadnjiUspjeh = r.Uspjeh;
                 z.ZadnjaPoruka = r.Poruka;
                 sve &= r.Uspjeh;
+                ijedan = true;
             }
+            if (!ijedan) return 1; // nijedan zadatak (pogrešan naziv ili nečitljive postavke): ništa se ne snima
             p.Snimi();
             return sve ? 0 : 1;
         }

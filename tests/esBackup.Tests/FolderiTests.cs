@@ -15,10 +15,13 @@ public class FolderiTests : Pomoc
         File.WriteAllText(Path.Combine(izvor, "Ugovori", "u.txt"), "ugovor");
         File.WriteAllText(Path.Combine(izvor, "Ugovori", "~$u.txt"), "x");
         File.WriteAllText(Path.Combine(izvor, "cjenovnik.txt"), "cijene");
+        var drugi = Path.Combine(Folder("drugi"), "Racuni"); // isto ime iz drugog foldera
+        Directory.CreateDirectory(drugi);
+        File.WriteAllText(Path.Combine(drugi, "r1.txt"), "račun drugog");
         var (d1, d2) = (Folder("d1"), Path.Combine(Folder("d2"), "novi"));
         var z = new Zadatak
         {
-            Naziv = "Dokumenti: firma", Putanje = string.Join("\n", Path.Combine(izvor, "Racuni"), Path.Combine(izvor, "Ugovori"), Path.Combine(izvor, "cjenovnik.txt")),
+            Naziv = "Dokumenti: firma", Putanje = string.Join("\n", Path.Combine(izvor, "Racuni"), Path.Combine(izvor, "Ugovori"), Path.Combine(izvor, "cjenovnik.txt"), drugi),
             Odredista = d1 + "\r\n" + d2, ZipLozinka = "tajna-123",
         };
 
@@ -34,11 +37,13 @@ public class FolderiTests : Pomoc
             using (var zf = new ZipFile(zip))
             {
                 var stavke = zf.Cast<ZipEntry>().Where(e => e.IsFile).ToList();
-                Assert.Equal(["Racuni/2026/r1.txt", "Ugovori/u.txt", "cjenovnik.txt"], stavke.Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.Equal(["Racuni/2026/r1.txt", "Ugovori/u.txt", BackupMotor.Sigurno(drugi) + "/r1.txt", "cjenovnik.txt"], stavke.Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.All(stavke, e => Assert.True(e.IsCrypted && e.AESKeySize == 256));
             }
             Assert.Throws<ZipException>(() => new FastZip().ExtractZip(zip, Folder("bez-lozinke"), null));
-            Assert.Equal("račun 1", File.ReadAllText(Path.Combine(Raspakuj(d, "tajna-123"), "Racuni", "2026", "r1.txt")));
+            var raspakovano = Raspakuj(d, "tajna-123");
+            Assert.Equal("račun 1", File.ReadAllText(Path.Combine(raspakovano, "Racuni", "2026", "r1.txt")));
+            Assert.Equal("račun drugog", File.ReadAllText(Path.Combine(raspakovano, BackupMotor.Sigurno(drugi), "r1.txt")));
         }
     }
 
@@ -66,6 +71,13 @@ public class FolderiTests : Pomoc
         Assert.False(r.Uspjeh);
         Assert.Contains("a-pokvaren.txt", r.Poruka);
         Assert.True(File.Exists(Path.Combine(Raspakuj(d2), Path.GetFileName(izvor), "b.txt")));
+
+        // lozinka ZIP-a šifrovana na drugom nalogu: bez ZIP-a, ne nešifrovan ZIP
+        var d3 = Folder("d3");
+        r = await new BackupMotor().PokreniAsync(new Zadatak { Naziv = "Tuđa lozinka", Putanje = izvor, Odredista = d3, ZipLozinkaZ = "AQAAANCMnd8BFdERjHoAwE/Cl+sBAAAA" });
+        Assert.False(r.Uspjeh);
+        Assert.Contains("„Lozinka ZIP-a“", r.Poruka);
+        Assert.Empty(Directory.GetFiles(d3));
     }
 
     [Fact]
@@ -81,6 +93,12 @@ public class FolderiTests : Pomoc
         Assert.Contains("„Folderi i fajlovi“", zadaci[1].ZadnjaPoruka);
         Assert.Contains("ne postoji: /nema/nista", zadaci[2].ZadnjaPoruka);
         Assert.All(zadaci, z => Assert.EndsWith("  ✖", z.ToString()));
+
+        // ručno pokvaren fajl: ništa se ne pokreće ni snima, izlaz 1
+        const string pokvaren = """{ "Zadaci": [ { "Naziv": "Ručno", "CuvajDana": "30 dana" } ] }""";
+        File.WriteAllText(Postavke.Putanja, pokvaren);
+        Assert.Equal(1, Komanda("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "esBackup.exe")}\" --sada sve").Izlaz);
+        Assert.Equal(pokvaren, File.ReadAllText(Postavke.Putanja));
     }
 
     [Fact]

@@ -18,18 +18,21 @@ public class SqliteMySqlTests : Pomoc
         var (a, b) = (Path.Combine(Folder("a"), "kasa.db"), Path.Combine(Folder("b"), "skladiste.db"));
         Sql(a, "CREATE TABLE Racun(Broj INT); INSERT INTO Racun VALUES (1), (2);");
         Sql(b, "CREATE TABLE Artikal(Naziv TEXT); INSERT INTO Artikal VALUES ('hljeb');");
+        var c = Path.Combine(Folder("c"), "kasa.db"); // isto ime iz drugog foldera
+        Sql(c, "CREATE TABLE Racun(Broj INT); INSERT INTO Racun VALUES (9);");
         using var pisac = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={a};Pooling=False");
         pisac.Open();
         using var t = pisac.BeginTransaction();
         using (var k = pisac.CreateCommand()) { k.CommandText = "INSERT INTO Racun VALUES (3)"; k.ExecuteNonQuery(); }
         var d = Folder("d");
 
-        var r = await new BackupMotor().PokreniAsync(new Zadatak { Naziv = "Kasa", Vrsta = VrstaIzvora.SQLite, SqliteFajlovi = a + "\n" + b, Odredista = d });
+        var r = await new BackupMotor().PokreniAsync(new Zadatak { Naziv = "Kasa", Vrsta = VrstaIzvora.SQLite, SqliteFajlovi = a + "\n" + b + "\n" + c, Odredista = d });
 
         Assert.True(r.Uspjeh, r.Poruka);
         var raspakovano = Raspakuj(d);
         Assert.Equal(["1", "2"], Redovi(Path.Combine(raspakovano, "kasa.db"), "SELECT Broj FROM Racun ORDER BY Broj"));
         Assert.Equal(["hljeb"], Redovi(Path.Combine(raspakovano, "skladiste.db"), "SELECT Naziv FROM Artikal"));
+        Assert.Equal(["9"], Redovi(Path.Combine(raspakovano, BackupMotor.Sigurno(c)), "SELECT Broj FROM Racun"));
 
         r = await new BackupMotor().PokreniAsync(new Zadatak { Naziv = "Kasa", Vrsta = VrstaIzvora.SQLite, SqliteFajlovi = b + "\n/nema/baza.db", Odredista = Folder("d") });
         Assert.False(r.Uspjeh);
