@@ -76,8 +76,8 @@ sealed class TrayKontekst : ApplicationContext
         if (_radi) return;
         var s = Postavke.Ucitaj();
         var sada = DateTime.Now;
-        var juzni = s.Zadaci.Where(z => NaRedu(z, sada)).Select(z => z.Id).ToList();
-        if (juzni.Count > 0) await PokreniAsync(juzni, rucno: false);
+        var dospjeli = s.Zadaci.Where(z => NaRedu(z, sada)).Select(z => z.Id).ToList();
+        if (dospjeli.Count > 0) await PokreniAsync(dospjeli, rucno: false);
     }
 
     public async Task PokreniAsync(List<string>? idovi, bool rucno)
