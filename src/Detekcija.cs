@@ -25,19 +25,19 @@ public static class Detekcija
     /// </summary>
     public static EserpVeza Eserp()
     {
-        foreach (var putanja in new[] { $@"Software\Elsoftdoo\eSERP\Server", @"Software\Elsoftdoo\Finans\Server" })
+        foreach (var putanja in new[] { @"Software\Elsoftdoo\eSERP\Server", @"Software\Elsoftdoo\Finans\Server" })
         {
             using var k = Registry.CurrentUser.OpenSubKey(putanja);
             string server = k?.GetValue("Lokacija")?.ToString()?.Trim();
             if (k == null || string.IsNullOrWhiteSpace(server)) continue;
-            string hn(params string[] imena) => imena
+            string procitaj(params string[] imena) => imena
                 .Select(n => k.GetValue(n)?.ToString()?.Trim()).FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "";
-            string korisnik = hn("Korisnik", "SqlUser", "sa");
-            string lozinka = hn("Sifra", "SqlPassword", "dba05");
+            string korisnik = procitaj("Korisnik", "SqlUser", "sa");
+            string lozinka = procitaj("Sifra", "SqlPassword", "dba05");
             // IntegratedSecurity=1 ili nema sql korisnika → Windows autentifikacija.
             bool windows = k.GetValue("IntegratedSecurity") is { } iv
                 ? Convert.ToInt32(iv) == 1 : string.IsNullOrWhiteSpace(korisnik);
-            string sb = hn("SettingsBaza"); if (sb == "") sb = "Settings";
+            string sb = procitaj("SettingsBaza"); if (sb == "") sb = "Settings";
             return new EserpVeza(server, sb, windows, korisnik, lozinka);
         }
         return null;
