@@ -210,10 +210,10 @@ internal static class Brend
                 $"Razvoj i autor:  {Firma}, {Mjesto}\n" +
                 $"Web:  {Web}",
         };
-        var dugme0 = Dugme("Zatvori", f.Close, Plava, primarno: true);
-        dugme0.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+        var zatvori = Dugme("Zatvori", f.Close, Plava, primarno: true);
+        zatvori.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
         var donji = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12, 6, 12, 6) };
-        donji.Controls.Add(dugme0);
+        donji.Controls.Add(zatvori);
         donji.Controls.Add(Dugme("🌐 www.obrotia.example", OtvoriWeb));
         f.Controls.Add(opis);
         f.Controls.Add(donji);
