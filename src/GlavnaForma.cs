@@ -110,26 +110,26 @@ sealed class GlavnaForma : Form
         Control Dugme(string tekst, Action a, Color? boja = null) => Brend.Dugme(tekst, a, boja, boja != null);
 
         // === DESNO: detalji zadatka ===
-        var gornji = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
-        var footer = new FlowLayoutPanel
+        var desno = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
+        var alati = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             Height = 80,
             Padding = new Padding(0, 0, 0, 4),
             BackColor = Color.White
         };
-        footer.Controls.Add(Dugme("☑ Odaberi baze…", OdaberiBaze, Brend.Plava));
-        footer.Controls.Add(Dugme("+ Izvor: folder…", DodajFolderIzvor));
-        footer.Controls.Add(Dugme("+ Izvor: fajl…", DodajFajlIzvor));
-        footer.Controls.Add(Dugme("+ Odredište: disk / USB / mreža…", DodajOdrediste));
-        footer.Controls.Add(Dugme("☁ Google Drive / Dropbox / OneDrive", DodajCloud));
-        footer.Controls.Add(Dugme("🔌 Test", TestKonekcije));
-        footer.Controls.Add(Dugme("📁 Otvori odredište", OtvoriOdrediste));
+        alati.Controls.Add(Dugme("☑ Odaberi baze…", OdaberiBaze, Brend.Plava));
+        alati.Controls.Add(Dugme("+ Izvor: folder…", DodajFolderIzvor));
+        alati.Controls.Add(Dugme("+ Izvor: fajl…", DodajFajlIzvor));
+        alati.Controls.Add(Dugme("+ Odredište: disk / USB / mreža…", DodajOdrediste));
+        alati.Controls.Add(Dugme("☁ Google Drive / Dropbox / OneDrive", DodajCloud));
+        alati.Controls.Add(Dugme("🔌 Test", TestKonekcije));
+        alati.Controls.Add(Dugme("📁 Otvori odredište", OtvoriOdrediste));
 
         _grid.Dock = DockStyle.Fill;
-        gornji.Controls.Add(_grid);
-        gornji.Controls.Add(_stanje);
-        gornji.Controls.Add(footer);
+        desno.Controls.Add(_grid);
+        desno.Controls.Add(_stanje);
+        desno.Controls.Add(alati);
 
         // === GORNJI DIO: lista + detalji ===
         var gore = new SplitContainer
@@ -140,7 +140,7 @@ sealed class GlavnaForma : Form
             SplitterWidth = 2
         };
         gore.Panel1.Controls.Add(Brend.Kartica("🗂  Backup zadaci", lijevo));
-        gore.Panel2.Controls.Add(Brend.Kartica("⚙  Podešavanje zadatka", gornji));
+        gore.Panel2.Controls.Add(Brend.Kartica("⚙  Podešavanje zadatka", desno));
 
         // === DONJI DIO: akcije + dnevnik ===
         var donji = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
@@ -333,12 +333,12 @@ sealed class GlavnaForma : Form
             VrstaIzvora.MySQL => "MySQL",
             _ => "Folderi i fajlovi"
         };
-        string pot = $"{vrstaTekst}  ·  " + (z.ZadnjePokretanje == null
+        string podnaslov = $"{vrstaTekst}  ·  " + (z.ZadnjePokretanje == null
             ? "još nije rađen" : $"zadnji {z.ZadnjePokretanje:dd.MM. HH:mm}");
         using (var n = new SolidBrush(z.Aktivan ? Brend.Tekst : Brend.TekstSivi))
             g.DrawString(z.Naziv + (z.Aktivan ? "" : "  (isključen)"), fnaslov, n, e.Bounds.X + 32, e.Bounds.Y + 5);
         using (var t = new SolidBrush(Brend.TekstSivi))
-            g.DrawString(pot, fpod, t, e.Bounds.X + 33, e.Bounds.Y + 25);
+            g.DrawString(podnaslov, fpod, t, e.Bounds.X + 33, e.Bounds.Y + 25);
         using (var crta = new Pen(Color.FromArgb(241, 245, 249)))
             g.DrawLine(crta, e.Bounds.X + 8, e.Bounds.Bottom - 1, e.Bounds.Right - 8, e.Bounds.Bottom - 1);
     }
